@@ -11,7 +11,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Mirror;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace CardGamesMod
 {
@@ -846,6 +845,73 @@ namespace CardGamesMod
                 if (_seats[i].alive) return i;
             }
             return -1;
+        }
+    }
+
+    /// <summary>
+    /// 菜单玻璃面板用的白色贴图：加载时建一次（跨场景保留），绘制时按颜色着色，Round 带圆角、Fill 直角。
+    /// DrawOnce 在第一次画菜单时记一笔贴图在不在（探针），之后什么也不做。
+    /// </summary>
+    internal static class TexProbe
+    {
+        private static Texture2D _white;
+        private static bool _probed;
+
+        internal static void Create()
+        {
+            if (_white != null) return;
+            _white = new Texture2D(1, 1);
+            _white.SetPixel(0, 0, Color.white);
+            _white.Apply();
+            _white.hideFlags = HideFlags.HideAndDontSave;
+        }
+
+        internal static void DrawOnce()
+        {
+            if (_probed) return;
+            _probed = true;
+            CardGamesPlugin.Log.LogInfo(_white != null ? "[桌游] 面板贴图就绪" : "[桌游] 面板贴图缺失，菜单只画文字");
+        }
+
+        internal static void Round(Rect r, Color c, float radius)
+        {
+            if (_white != null) GUI.DrawTexture(r, _white, ScaleMode.StretchToFill, true, 0f, c, 0f, radius);
+        }
+
+        internal static void Fill(Rect r, Color c) { Round(r, c, 0f); }
+    }
+
+    /// <summary>
+    /// 菜单防穿透：打开时放出鼠标、停用当前 EventSystem，点菜单不会点到游戏；关闭时按打开前的样子还回去。
+    /// </summary>
+    internal static class MenuInput
+    {
+        private static bool _on;
+        private static bool _cursorVisible;
+        private static CursorLockMode _cursorLock;
+        private static EventSystem _events;
+        private static bool _eventsEnabled;
+
+        internal static void On()
+        {
+            if (_on) return;
+            _on = true;
+            _cursorVisible = Cursor.visible;
+            _cursorLock = Cursor.lockState;
+            Cursor.visible = true;
+            Cursor.lockState = CursorLockMode.None;
+            _events = EventSystem.current;
+            if (_events != null) { _eventsEnabled = _events.enabled; _events.enabled = false; }
+        }
+
+        internal static void Off()
+        {
+            if (!_on) return;
+            _on = false;
+            Cursor.visible = _cursorVisible;
+            Cursor.lockState = _cursorLock;
+            if (_events != null) _events.enabled = _eventsEnabled;
+            _events = null;
         }
     }
 }
