@@ -85,10 +85,10 @@ internal static class CardGamesUI
             DouDiZhuTool.StartGame();
         }
         y += 40;
-        // While robbing, Skip takes this row and End moves down 36.
+        // While robbing, Skip takes this row and End moves down 36, and so do the rows after it.
         if (DouDiZhuTool.IsRobbing && Btn(new Rect(x, y, w, 30), I18n.T("跳过抢地主", "Skip robbing"))) DouDiZhuTool.SkipRob();
         if (Btn(new Rect(x, y + (DouDiZhuTool.IsRobbing ? 36 : 0), w, 30), I18n.T("结束", "End"))) DouDiZhuTool.EndGame();
-        y += 46;
+        y += 46 + (DouDiZhuTool.IsRobbing ? 36 : 0);
         if (Btn(new Rect(x, y, w, 32), I18n.T("我来主持(客户端改字) - 当前:", "I host (client text) - now: ") + DouDiZhuTool.ClientHost)) DouDiZhuTool.ToggleClientHost();
         y += 40;
         GUI.Label(new Rect(x, y, w, 20), I18n.T("聊天：申请斗地主 / 叫地主 / 不叫 / 抢地主 / 出牌", "Chat: apply / bid / pass / rob / play cards"), _dim);

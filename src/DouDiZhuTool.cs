@@ -1518,9 +1518,9 @@ namespace CardGamesMod
         {
             if (string.IsNullOrEmpty(s)) return null;
             // Only the listed characters are matched, in this order. The first suit whose test
-            // passes wins.
-            if (s.IndexOf('♠') >= 0 || s.Contains("黑") || s.Contains("桃") || s.Contains("前")) return "♠";
+            // passes wins, so 红桃 is ♥ before its 桃 can read as ♠.
             if (s.IndexOf('♥') >= 0 || s.Contains("红") || s.Contains("心") || s.Contains("后")) return "♥";
+            if (s.IndexOf('♠') >= 0 || s.Contains("黑") || s.Contains("桃") || s.Contains("前")) return "♠";
             if (s.IndexOf('♦') >= 0 || s.Contains("方") || s.Contains("块")) return "♦";
             if (s.IndexOf('♣') >= 0 || s.Contains("梅") || s.Contains("花")) return "♣";
             return null;
