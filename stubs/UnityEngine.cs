@@ -131,7 +131,9 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         internal static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public override string ToString() => "(" + x.ToString("0.00") + ", " + y.ToString("0.00") + ", " + z.ToString("0.00") + ")";
+        // Rounded first, so a tiny negative prints as 0.00, not -0.00.
+        public override string ToString() => "(" + F(x) + ", " + F(y) + ", " + F(z) + ")";
+        private static string F(float v) => (Math.Round(v, 2) + 0.0).ToString("0.00");
     }
 
     public struct Quaternion
