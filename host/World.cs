@@ -60,8 +60,8 @@ public sealed class World
     public void Say(int player, string text) => Players[player - 1].playerNetworking.CmdSendTextChatMessage(text);
 
     /// <summary>One frame as the engine runs it: Update, LateUpdate, then OnGUI on every behaviour; then the clock
-    /// moves on. Returns a note when the click found no button.</summary>
-    public string Frame(float seconds = 1f)
+    /// moves on by one second. Returns a note when the click found no button.</summary>
+    public string Frame()
     {
         GUI.Drawn.Clear();
         foreach (string callback in new[] { "Update", "LateUpdate", "OnGUI" })
@@ -74,7 +74,7 @@ public sealed class World
         string missed = GUI.Click != null ? "no button contains \"" + GUI.Click + "\"\n" : "";
         GUI.Click = null;
         Input.Pressed.Clear();
-        Time.unscaledTime += seconds;
+        Time.unscaledTime += 1f;
         return missed;
     }
 

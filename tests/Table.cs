@@ -45,6 +45,7 @@ public abstract class Table
     protected void Fresh(string[] names = null, bool client = false, int tab = 0, int mode = 0, int players = 3)
     {
         names ??= new[] { "Alice", "Bob", "Carol" };
+        UnityEngine.Random.InitState(1);
         W.Spawn(names);
         foreach (int t in new[] { 1, 0 })
         {
