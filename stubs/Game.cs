@@ -24,7 +24,7 @@ public class PlayerNetworking : MonoBehaviour
     public PlayerCharacter playerCharacter;
     /// <summary>The synced player name; Networkusername is its synced property.</summary>
     public string username;
-    public string Networkusername { get => username; set => username = value; }
+    public string Networkusername => username;
 
     /// <summary>Sends a line to the text chat; the game's chat hands it to every TextChatSource.</summary>
     public void CmdSendTextChatMessage(string message)

@@ -8,7 +8,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
     public class Il2CppObjectBase
     {
         public Il2CppObjectBase(IntPtr pointer) { Pointer = pointer; }
-        public IntPtr Pointer { get; internal set; }
+        public IntPtr Pointer { get; }
     }
 }
 

@@ -50,7 +50,7 @@ namespace UnityEngine
         public override int GetHashCode() => _id;
     }
 
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public sealed class GameObject : Object
     {
