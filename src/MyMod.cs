@@ -859,7 +859,6 @@ namespace CardGamesMod
 
         internal static void Create()
         {
-            if (_white != null) return;
             _white = new Texture2D(1, 1);
             _white.SetPixel(0, 0, Color.white);
             _white.Apply();
@@ -886,7 +885,6 @@ namespace CardGamesMod
     /// </summary>
     internal static class MenuInput
     {
-        private static bool _on;
         private static bool _cursorVisible;
         private static CursorLockMode _cursorLock;
         private static EventSystem _events;
@@ -894,8 +892,6 @@ namespace CardGamesMod
 
         internal static void On()
         {
-            if (_on) return;
-            _on = true;
             _cursorVisible = Cursor.visible;
             _cursorLock = Cursor.lockState;
             Cursor.visible = true;
@@ -906,8 +902,6 @@ namespace CardGamesMod
 
         internal static void Off()
         {
-            if (!_on) return;
-            _on = false;
             Cursor.visible = _cursorVisible;
             Cursor.lockState = _cursorLock;
             if (_events != null) _events.enabled = _eventsEnabled;
