@@ -1348,11 +1348,13 @@ namespace CardGamesMod
 
                 // Suited tokens are turned into a card string without checking the hand. Whether
                 // the player holds that card is checked later, when the cards are taken out of the
-                // hand.
+                // hand; a held one is marked used so a later plain rank can't take it again.
                 if (HasSuit(t))
                 {
                     string card = ParseSuited(t);
                     if (card == null) { error = "看不懂「" + t + "」"; return new List<string>(); }
+                    int at = hand != null ? hand.IndexOf(card) : -1;
+                    if (at >= 0) used[at] = true;
                     result.Add(card);
                     continue;
                 }

@@ -737,13 +737,17 @@ namespace CardGamesMod
 
             if (believe)
             {
-                // Believing makes the decider the next player. The laid cards are not returned to
-                // anyone.
+                // Believing makes the decider the next player, or the next living seat that still
+                // holds cards; when nobody holds cards any more, a new round is dealt. The laid
+                // cards are not returned to anyone.
+                int believer = _decider;
                 _turn = _decider;
+                for (int k = 0; k < _seats.Count && _seats[_turn].hand.Count == 0; k++) _turn = NextAlive(_turn + 1);
                 _decider = -1;
                 _phase = Phase.Playing;
-                Status = Name(_turn) + " 选择相信，轮到他出牌（本轮 " + _claim + "）";
-                Note(Name(_turn) + " 选择相信");
+                if (_seats[_turn].hand.Count == 0) NextRound(false);
+                Status = Name(believer) + " 选择相信，轮到" + (_turn == believer ? "他" : " " + Name(_turn) + " ") + "出牌（本轮 " + _claim + "）";
+                Note(Name(believer) + " 选择相信");
                 if (Log != null) Log.LogInfo("[骗子酒馆] " + Status);
                 RefreshSigns();
                 return;

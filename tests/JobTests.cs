@@ -276,6 +276,20 @@ public sealed class JobTests : Table
         Assert.StartsWith("开牌：", LiarBarTool.Status);
         Assert.StartsWith("【开牌】第 1 局\nBob 实际出的牌:", Sign(1));
         Assert.Matches("(全是真的 → Carol 质疑错|有假牌 → Bob 撒谎)，扣扳机\n(砰！中弹，出局|咔哒…空枪（第 1/6 发）)", Sign(1));
+
+        // Believing into an empty hand passes the turn to the next holder; when all hands are empty a new round is dealt.
+        DealUntil(() => Groups(1)[0].count >= 2);
+        Say(1, "12");
+        for (int k = 0; k < 11; k++) { Say((k + 1) % 3 + 1, "x"); Say((k + 1) % 3 + 1, "1"); }
+        Say(1, "x");
+        Assert.Equal("Alice 选择相信，轮到 Bob 出牌（本轮 " + Claim(Sign(2)) + "）", LiarBarTool.Status);
+        Say(2, "1");
+        Say(3, "x");
+        Say(3, "1");
+        Say(1, "x");
+        Assert.StartsWith("【骗子酒馆】★到你了", Sign(2));
+        Assert.Contains("第 2 局", Sign(2));
+        Assert.Equal(5, Groups(2).Sum(g => g.count));
     }
 
     [Fact]
