@@ -176,8 +176,8 @@ namespace CardGamesMod
                 {
                     // Text after the last '-' in the object name becomes the suffix. A trailing
                     // '-' gives no suffix and falls through to the generic name.
-                    int paren = gameObjectName.LastIndexOf('-');
-                    if (paren >= 0 && paren + 1 < gameObjectName.Length) return "玩家" + gameObjectName.Substring(paren + 1);
+                    int dash = gameObjectName.LastIndexOf('-');
+                    if (dash >= 0 && dash + 1 < gameObjectName.Length) return "玩家" + gameObjectName.Substring(dash + 1);
                 }
             }
             catch { }
@@ -859,7 +859,7 @@ namespace CardGamesMod
                 }
                 catch { }
 
-                string any = null, anyLose = null, mine = null;
+                string anyWin = null, anyLose = null, mine = null;
                 for (int i = 0; i < all.Length; i++)
                 {
                     PeckEffectTextInput t = all[i];
@@ -871,7 +871,7 @@ namespace CardGamesMod
                     bool isLose = txt.StartsWith("【失败】");
                     if (!isWin && !isLose) continue;
                     // 胜负两方的结果都收
-                    if (isWin && any == null) any = txt;
+                    if (isWin && anyWin == null) anyWin = txt;
                     if (isLose && anyLose == null) anyLose = txt;
                     try
                     {
@@ -881,9 +881,9 @@ namespace CardGamesMod
                 }
                 // When no result text is found the last result is forgotten, so the next game's
                 // result is reported again.
-                if (any == null && anyLose == null) { _lastClientResult = ""; return; }
+                if (anyWin == null && anyLose == null) { _lastClientResult = ""; return; }
 
-                string firstLine = (any ?? anyLose).Split('\n')[0];
+                string firstLine = (anyWin ?? anyLose).Split('\n')[0];
                 // Deduplicated on the first line only, so a new result with the same banner as the
                 // previous one is not reported again.
                 if (firstLine == _lastClientResult) return;
@@ -1251,18 +1251,18 @@ namespace CardGamesMod
             foreach (var kv in cnt) if (kv.Value >= 3 && kv.Key <= 14) trips.Add(kv.Key);
             if (trips.Count < 2) return invalid;
             trips.Sort();
-            // start is the chain length, tried from 2 upward over every window of consecutive
+            // Chain lengths are tried from 2 upward, each over every window of consecutive
             // triples. The first split that fits wins. 333444+5+7 gives PlaneSingle with len 2 and
             // 8 cards. 333444+55+66 gives PlanePair.
-            for (int start = 2; start <= trips.Count; start++)
+            for (int chainLen = 2; chainLen <= trips.Count; chainLen++)
             {
-                for (int i = 0; i + start <= trips.Count; i++)
+                for (int i = 0; i + chainLen <= trips.Count; i++)
                 {
                     bool ok = true;
-                    for (int j = 1; j < start; j++) if (trips[i + j] != trips[i] + j) { ok = false; break; }
+                    for (int j = 1; j < chainLen; j++) if (trips[i + j] != trips[i] + j) { ok = false; break; }
                     if (!ok) continue;
                     var rest = new Dictionary<int, int>(cnt);
-                    for (int k = 0; k < start; k++)
+                    for (int k = 0; k < chainLen; k++)
                     {
                         int key = trips[i] + k;
                         if (!rest.ContainsKey(key)) { ok = false; break; }
@@ -1274,13 +1274,13 @@ namespace CardGamesMod
                     foreach (var r in rest) restn += r.Value;
                     // Wings must total one card per triple (singles) or one pair per triple
                     // (pairs).
-                    if (restn == start)
-                        return new Pattern { kind = PatKind.PlaneSingle, main = trips[i], len = start, count = n };
-                    if (restn == 2 * start && rest.Count == start)
+                    if (restn == chainLen)
+                        return new Pattern { kind = PatKind.PlaneSingle, main = trips[i], len = chainLen, count = n };
+                    if (restn == 2 * chainLen && rest.Count == chainLen)
                     {
                         bool all2 = true;
                         foreach (var r in rest) if (r.Value != 2) all2 = false;
-                        if (all2) return new Pattern { kind = PatKind.PlanePair, main = trips[i], len = start, count = n };
+                        if (all2) return new Pattern { kind = PatKind.PlanePair, main = trips[i], len = chainLen, count = n };
                     }
                 }
             }
