@@ -449,9 +449,9 @@ namespace CardGamesMod
 
             // 随机一个新的指定牌
             var claims = new[] { K_Q, K_A, K_K };
-            string newClaim = claims[UnityEngine.Random.Range(0, 3)];
+            string newClaim = claims[UnityEngine.Random.Range(0, claims.Length)];
             // 保证和上一轮不一样
-            if (!first && newClaim == _claim && _seats.Count > 1) newClaim = claims[(System.Array.IndexOf(claims, newClaim) + 1) % 3];
+            if (!first && newClaim == _claim && _seats.Count > 1) newClaim = claims[(Array.IndexOf(claims, newClaim) + 1) % claims.Length];
             _claim = newClaim;
 
             var deck = BuildDeck();
