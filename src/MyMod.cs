@@ -15,7 +15,7 @@ using UnityEngine.EventSystems;
 namespace CardGamesMod
 {
     /// <summary>
-    /// 轻量中英双语 i18n：默认中文，F1 / 烟花菜单的「中/EN」按钮实时切换。
+    /// 轻量中英双语 i18n：默认中文，桌游菜单（F4）的「中文/EN」按钮实时切换。
     /// 内部只有中文字面量通过 T(zh, en) 取词，所以运行时切换不需要逐字重画。
     /// </summary>
     internal static class I18n
@@ -36,7 +36,7 @@ namespace CardGamesMod
 
         internal static string T(string zh, string en) { return IsEnglish ? en : zh; }
 
-        /// <summary>Flip the language at runtime (F1 / the fireworks-menu button). Returns the new IsEnglish.</summary>
+        /// <summary>Flip the language at runtime (the 中文/EN button of the F4 menu). Returns the new IsEnglish.</summary>
         internal static bool Toggle()
         {
             // Before Init there is nothing to flip. Chinese stays and is reported.
